@@ -10,6 +10,7 @@ using System.Web.Script.Serialization;
 
 internal sealed class ArrowWindow : Form
 {
+    internal const string Title = "ZenbeLio Interactive Reading Arrow";
     private static readonly Color Navy = Color.FromArgb(20, 39, 65);
     private static readonly Color Gold = Color.FromArgb(171, 138, 68);
     private readonly Button select, open, folder, preview, custom, shortcut;
@@ -36,7 +37,7 @@ internal sealed class ArrowWindow : Form
         heading = new HeadingTextBox(); startMode = new ComboBox();
         left = new RadioButton(); right = new RadioButton();
         tabs = new TabControl(); tips = new ToolTip();
-        Text = "ZenbeLio Interactive Reading Arrow";
+        Text = Title;
         BackColor = Color.FromArgb(246, 243, 236);
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); ForeColor = Navy; Font = new Font("Segoe UI", 10);
         ClientSize = new Size(800, 700);
