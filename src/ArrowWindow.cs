@@ -220,7 +220,7 @@ internal sealed class ArrowWindow : Form
         // closed or replaced are ignored. Callbacks arrive off the UI thread and are marshalled
         // with BeginInvoke. InvalidOperationException is swallowed because the window handle may
         // already be gone when the form closes.
-        try { ArrowSettings settings=CurrentSettings(); int generation=previewVersion; previewSession=await Task.Run(()=>PreviewSession.Start(settings,delegate(Marker selection){ try { if(!IsDisposed) BeginInvoke((Action)delegate { if(generation!=previewVersion) return; output=null;open.Enabled=folder.Enabled=false;marker=selection;selectionLabel.Text=selection==null?"Selection cleared. Choose a block in Preview.":"Arrow starts here. Preview selection saved.";status.Text=selectionLabel.Text+" Initial position: "+(right.Checked?"Right":"Left")+". Preview dragging is temporary."; }); } catch(InvalidOperationException) { } },delegate{ try { if(!IsDisposed) BeginInvoke((Action)delegate { if(generation==previewVersion) WindowActivation.RestoreAndActivate(this); }); } catch(InvalidOperationException) { } })); ProcessStartInfo url=new ProcessStartInfo(previewSession.Url); url.UseShellExecute=true; Process.Start(url);
+        try { ArrowSettings settings=CurrentSettings(); int generation=previewVersion; previewSession=await Task.Run(()=>PreviewSession.Start(settings,delegate(Marker selection){ try { if(!IsDisposed) BeginInvoke((Action)delegate { if(generation!=previewVersion) return; output=null;open.Enabled=folder.Enabled=false;marker=selection;selectionLabel.Text=selection==null?"Selection cleared. Choose a block in Preview.":"Arrow starts here. Preview selection saved.";status.Text=selectionLabel.Text+" Initial position: "+(right.Checked?"Right":"Left")+". Preview dragging is temporary."; }); } catch(InvalidOperationException) { } },delegate{ try { if(!IsDisposed) BeginInvoke((Action)delegate { if(generation==previewVersion) WindowActivation.RestoreAndActivate(this); }); } catch(InvalidOperationException) { } })); Process.Start(new ProcessStartInfo("explorer.exe","\""+previewSession.Url+"\"") { UseShellExecute=true });
             // The status repeats the chosen side because dragging in preview does not change the
             // saved setting.
             status.Text=(settings.startMode=="visual"?"In Preview, select the starting paragraph or section.":"Preview opened in your browser.")+" Initial position: "+(settings.side=="right"?"Right":"Left")+". Dragging in Preview is temporary.";
@@ -245,7 +245,7 @@ internal sealed class ArrowWindow : Form
         if(output==null)return;
         // The /select switch opens Explorer with the file highlighted. The path is quoted so
         // spaces do not split the argument.
-        try{if(containingFolder)Process.Start(new ProcessStartInfo("explorer.exe","/select,\""+output+"\"") { UseShellExecute=true });else Process.Start(new ProcessStartInfo(output) { UseShellExecute=true });}
+        try{if(containingFolder)Process.Start(new ProcessStartInfo("explorer.exe","/select,\""+output+"\"") { UseShellExecute=true });else Process.Start(new ProcessStartInfo("explorer.exe","\""+output+"\"") { UseShellExecute=true });}
         catch(Exception){status.Text="Windows could not open the result. Open it from its folder using your browser.";}
     }
     /// <summary>
