@@ -11,12 +11,18 @@ internal static class WindowActivation
 {
     internal static bool RestoreAndActivate(Form form)
     {
-        if (form.WindowState == FormWindowState.Minimized) form.WindowState = FormWindowState.Normal;
-        form.Show(); form.BringToFront(); form.Activate();
-        // The window manager grants the foreground asynchronously; waiting is bounded at two seconds.
-        var clock = Stopwatch.StartNew();
-        while (GetForegroundWindow() != form.Handle && clock.ElapsedMilliseconds < 2000) { Application.DoEvents(); Thread.Sleep(10); }
-        return GetForegroundWindow() == form.Handle;
+        // The window manager answers asynchronously, also to a minimize asked for just before, so
+        // the restored, active state must hold for 200 ms; the wait is bounded at two seconds.
+        var clock = Stopwatch.StartNew(); long held = -1;
+        while (clock.ElapsedMilliseconds < 2000) {
+            if (form.WindowState == FormWindowState.Minimized || GetForegroundWindow() != form.Handle) {
+                if (form.WindowState == FormWindowState.Minimized) form.WindowState = FormWindowState.Normal;
+                form.Show(); form.BringToFront(); form.Activate(); held = -1;
+            } else if (held < 0) held = clock.ElapsedMilliseconds;
+            else if (clock.ElapsedMilliseconds - held >= 200) return true;
+            Application.DoEvents(); Thread.Sleep(10);
+        }
+        return false;
     }
     /// <summary>The handle of the program's active form, IntPtr.Zero when none has the foreground.</summary>
     internal static IntPtr GetForegroundWindow() { Form active = Form.ActiveForm; return active == null ? IntPtr.Zero : active.Handle; }
