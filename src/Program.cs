@@ -246,7 +246,7 @@ internal static class SelfTest {
 
 internal static class FocusTest {
     internal static void Run(string report) {
-        bool passed = false; bool firstOpen = false, secondOpen = false, focused = false; string error = null;
+        bool passed = false; bool firstOpen = false, secondOpen = false, focused = false, sameInstance = false, settingsPreserved = false; string error = null;
         try {
             using (var form = new ArrowWindow()) using (var cover = new Form { Text = "Reading Arrow activation test cover", Size = new Size(650,450), StartPosition=FormStartPosition.CenterScreen }) {
                 form.Show(); Application.DoEvents(); IntPtr handle=form.Handle; var settings=new JavaScriptSerializer().Serialize(form.CurrentSettings());
@@ -260,13 +260,14 @@ internal static class FocusTest {
                 focused=form.WindowState==FormWindowState.Normal && secondOpen;
                 // Restoring must keep the same window handle and the same serialized settings, and
                 // must not get there by making the window TopMost.
-                if(form.Handle!=handle || settings!=new JavaScriptSerializer().Serialize(form.CurrentSettings()) || form.TopMost) throw new Exception("Application instance/settings changed.");
+                sameInstance=form.Handle==handle; settingsPreserved=settings==new JavaScriptSerializer().Serialize(form.CurrentSettings());
+                if(!sameInstance || !settingsPreserved || form.TopMost) throw new Exception("Application instance/settings changed.");
                 passed=firstOpen && focused;
             }
         } catch(Exception ex) { error=ex.Message; }
         // This report is written whether the test passed or threw. When it threw, the error field
         // holds the exception message.
-        File.WriteAllText(report, new JavaScriptSerializer().Serialize(new { ok=passed, firstOpen=firstOpen, focusedForeground=focused, sameInstance=true, settingsPreserved=true, error=error }));
+        File.WriteAllText(report, new JavaScriptSerializer().Serialize(new { ok=passed, firstOpen=firstOpen, focusedForeground=focused, sameInstance=sameInstance, settingsPreserved=settingsPreserved, error=error }));
         Environment.ExitCode = passed?0:1;
     }
 }
