@@ -180,7 +180,7 @@ internal static class SelfTest {
             Action ret = delegate { returnReceived=true; };
             using (signal)
             using (var session=PreviewSession.Start(new ArrowSettings { input=visualHtml, startMode="visual", side="right", arrowStyle="gold" }, save, ret)) {
-                using (var download=new System.Net.WebClient()) { string content=download.DownloadString(session.Url); Check(content.Contains("data-simpsp-block") && content.Contains("nonce="), "Packaged safe preview"); }
+                using (var download=new WebClient()) { string content=download.DownloadString(session.Url); Check(content.Contains("data-simpsp-block") && content.Contains("nonce="), "Packaged safe preview"); }
                 if (browserTestScript != null) BrowserClick(browserTestScript, session.Url, "main.surface");
                 else {
                     var uri=new Uri(session.Url);
