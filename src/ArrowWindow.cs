@@ -173,7 +173,7 @@ internal sealed class ArrowWindow : Form
             // non-PNG files renamed to .png. Every rejection throws and lands in the catch, so
             // customImage keeps its previous value. The old thumbnail is disposed only after the
             // new one is assigned.
-            try { FileInfo fileInfo=new FileInfo(dialog.FileName); if(fileInfo.Length>2097152L || new DriveInfo(Path.GetPathRoot(dialog.FileName)).DriveType==DriveType.Network) throw new IOException(); using(Image source=Image.FromFile(dialog.FileName)) { if(source.RawFormat.Guid!=ImageFormat.Png.Guid || source.Width>2048 || source.Height>2048) throw new IOException(); Image preview=new Bitmap(source); Image old=thumbnails[3].Image; thumbnails[3].Image=preview; if(old!=null)old.Dispose(); }
+            try { FileInfo fileInfo=new FileInfo(dialog.FileName); if(fileInfo.Length>2097152L || new DriveInfo(Path.GetPathRoot(dialog.FileName)).DriveType==DriveType.Network) throw new IOException(); using(Image source=Image.FromFile(dialog.FileName)) { if(source.RawFormat.Guid!=ImageFormat.Png.Guid || source.Width>2048 || source.Height>2048) throw new IOException(); Image old=thumbnails[3].Image; thumbnails[3].Image=new Bitmap(source); if(old!=null)old.Dispose(); }
                 customImage=Path.GetFullPath(dialog.FileName); tips.SetToolTip(thumbnails[3],Path.GetFileName(customImage)); arrows[3].Checked=true; SettingsChanged(); status.Text="Custom PNG selected: "+Path.GetFileName(customImage); }
             catch (Exception) { status.Text="Choose a readable PNG, at most 2 MB and 2048 x 2048 pixels."; }
         }
